@@ -5,6 +5,7 @@ using System.Text;
 
 using Org.BouncyCastle.Bcpg;
 using Org.BouncyCastle.Bcpg.OpenPgp;
+using Org.BouncyCastle.Bcpg.Sig;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Utilities.IO;
 
@@ -340,7 +341,7 @@ namespace CalvoRia
                     //Encapsulate the file to be embedded and compress it
                     MemoryStream compressedEncapsulatedFile = new MemoryStream();
                     PgpCompressedDataGenerator comData = new PgpCompressedDataGenerator(CompressionAlgorithmTag.Zip);
-                    this.WriteFileToLiteralData(comData.Open(compressedEncapsulatedFile), PgpLiteralData.Text, dataFileStream, "text.txt", stringToEncrypt.Length, DateTime.Now);
+                    this.WriteFileToLiteralData(comData.Open(compressedEncapsulatedFile), PgpLiteralData.Text, dataFileStream, "text.txt", dataFileStream.Length, DateTime.Now);
                     comData.Close();
 
                     PgpEncryptedDataGenerator pk = new PgpEncryptedDataGenerator(SymmetricKeyAlgorithmTag.Cast5, false, new SecureRandom());
@@ -399,7 +400,7 @@ namespace CalvoRia
                     //Encapsulate the file to be embedded and compress it
                     MemoryStream compressedEncapsulatedFile = new MemoryStream();
                     PgpCompressedDataGenerator comData = new PgpCompressedDataGenerator(CompressionAlgorithmTag.Zip);
-                    this.WriteFileToLiteralData(comData.Open(compressedEncapsulatedFile), PgpLiteralData.Text, dataFileStream, "text.txt", stringToEncrypt.Length, DateTime.Now);
+                    this.WriteFileToLiteralData(comData.Open(compressedEncapsulatedFile), PgpLiteralData.Text, dataFileStream, "text.txt", dataFileStream.Length, DateTime.Now);
                     comData.Close();
 
                     PgpEncryptedDataGenerator pk = new PgpEncryptedDataGenerator(SymmetricKeyAlgorithmTag.Cast5, false, new SecureRandom());
@@ -1055,7 +1056,7 @@ namespace CalvoRia
             {
                 PgpSignatureSubpacketVector sv = sig.GetHashedSubPackets();
                 
-                if (sv != null && sv.GetSubpackets(SignatureSubpacketTag.KeyFlags) != null)
+                if (sv != null && sv.HasSubpacket(SignatureSubpacketTag.KeyFlags))
                 {
                     if ((sv.GetKeyFlags() & keyUsage) == 0)
                     {

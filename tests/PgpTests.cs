@@ -64,7 +64,6 @@ namespace CalvoRia.Tests
         [Fact]
         public void StoreIsSavedWithBackupOfThePreviousStateAndRefusesAWrongPassword()
         {
-            File.Delete("backup.store");
             new KeyStore("backup.store", "pw").GenerateKeyPair(1024, "first", "k1");
             new KeyStore("backup.store", "pw").GenerateKeyPair(1024, "second", "k2");
 
@@ -105,7 +104,6 @@ namespace CalvoRia.Tests
             Assert.Contains("no key found for userID", Assert.Throws<PgpException>(() => store.ExportPublicKey("x", "carol", true)).Message);
             Assert.Contains("no key found matching keyID", Assert.Throws<PgpException>(() => store.ExportPrivateKey("x", 42L, true)).Message);
 
-            File.Delete("twice.store");
             KeyStore twice = new KeyStore("twice.store", "pw");
             twice.GenerateKeyPair(1024, "same", "a");
             twice.GenerateKeyPair(1024, "same", "b");

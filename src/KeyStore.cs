@@ -161,17 +161,19 @@ namespace CalvoRia
 			PgpPublicKeyRing publicKeyRing = FindPublicKeyRing(userId);
 
 			System.IO.Stream outs_Renamed = new System.IO.FileStream(fileName,  System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite);
+			System.IO.Stream fileStream = outs_Renamed;
 
 			if (asciiArmored)
 			{
-				// The armored stream wraps the file stream, and closing it also closes the file;
-				// the armor footer is written on close, so Close must come after Encode.
+				// The armored stream wraps the file stream, and closing it leaves the file open, so
+				// the file is closed after it; the armor footer is written on close, after Encode.
 				outs_Renamed = new ArmoredOutputStream(outs_Renamed);
 			}
 
 			publicKeyRing.Encode(outs_Renamed);
 
 			outs_Renamed.Close();
+			fileStream.Close();
 		}
 
         public virtual void ExportPublicKey(String fileName, long keyId, bool asciiArmored)
@@ -179,6 +181,7 @@ namespace CalvoRia
             PgpPublicKeyRing publicKeyRing = FindPublicKeyRing(keyId);
 
             System.IO.Stream outs_Renamed = new FileStream(fileName, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite);
+            System.IO.Stream fileStream = outs_Renamed;
 
             if (asciiArmored)
             {
@@ -188,6 +191,7 @@ namespace CalvoRia
             publicKeyRing.Encode(outs_Renamed);
 
             outs_Renamed.Close();
+            fileStream.Close();
         }
 
 		public virtual void ExportPrivateKey(String fileName, System.String userId, bool asciiArmored)
@@ -198,6 +202,7 @@ namespace CalvoRia
 			PgpSecretKeyRing secretKeyRing = FindSecretKeyRingFromCollection(userId);
 
 			System.IO.Stream outs_Renamed = new System.IO.FileStream(fileName, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite);
+			System.IO.Stream fileStream = outs_Renamed;
 
 			if (asciiArmored)
 			{
@@ -207,6 +212,7 @@ namespace CalvoRia
 			secretKeyRing.Encode(outs_Renamed);
 
 			outs_Renamed.Close();
+			fileStream.Close();
 		}
 
         public virtual void ExportPrivateKey(String fileName, long keyId, bool asciiArmored)
@@ -215,6 +221,7 @@ namespace CalvoRia
             PgpSecretKeyRing secretKeyRing = FindSecretKeyRingFromCollection(keyId);
 
             System.IO.Stream outs_Renamed = new System.IO.FileStream(fileName, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite);
+            System.IO.Stream fileStream = outs_Renamed;
 
             if (asciiArmored)
             {
@@ -224,6 +231,7 @@ namespace CalvoRia
             secretKeyRing.Encode(outs_Renamed);
 
             outs_Renamed.Close();
+            fileStream.Close();
         }
 
 		
@@ -692,10 +700,15 @@ namespace CalvoRia
 			// left partial while the store itself is untouched.
 			FileStream outStream = new System.IO.FileStream(to.FullName, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite);
 
-			Streams.PipeAll(inStream, outStream);
-
-			inStream.Close();
-			outStream.Close();
+			try
+			{
+				Streams.PipeAll(inStream, outStream);
+			}
+			finally
+			{
+				inStream.Close();
+				outStream.Close();
+			}
 		}        
 	}
 }

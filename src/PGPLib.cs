@@ -44,7 +44,7 @@ namespace CalvoRia
         /// <param name="privateKeyPassword">The password for your key</param>
 		/// <param name="publicKeyFile">Used to verify the signature against</param>
         /// <param name="outputFileName">Where to save the decrypted data</param>
-		/// <returns>True when the file was decrypted; a SignatureException is thrown if the signature does not match the public key</returns>
+		/// <returns>True when the file was decrypted; a SignatureException is thrown if the message is not signed or the signature does not match the public key</returns>
         public bool DecryptAndVerifyFile(
             string encryptedFileName, string privateKeyFileName,
             string privateKeyPassword, string publicKeyFile, string outputFileName)
@@ -344,7 +344,7 @@ namespace CalvoRia
                     this.WriteFileToLiteralData(comData.Open(compressedEncapsulatedFile), PgpLiteralData.Text, dataFileStream, "text.txt", dataFileStream.Length, DateTime.Now);
                     comData.Close();
 
-                    PgpEncryptedDataGenerator pk = new PgpEncryptedDataGenerator(SymmetricKeyAlgorithmTag.Cast5, false, new SecureRandom());
+                    PgpEncryptedDataGenerator pk = new PgpEncryptedDataGenerator(SymmetricKeyAlgorithmTag.Cast5, true, new SecureRandom());
                     pk.AddMethod(publicKey);
 
                     byte[] bytes = compressedEncapsulatedFile.ToArray();
@@ -403,7 +403,7 @@ namespace CalvoRia
                     this.WriteFileToLiteralData(comData.Open(compressedEncapsulatedFile), PgpLiteralData.Text, dataFileStream, "text.txt", dataFileStream.Length, DateTime.Now);
                     comData.Close();
 
-                    PgpEncryptedDataGenerator pk = new PgpEncryptedDataGenerator(SymmetricKeyAlgorithmTag.Cast5, false, new SecureRandom());
+                    PgpEncryptedDataGenerator pk = new PgpEncryptedDataGenerator(SymmetricKeyAlgorithmTag.Cast5, true, new SecureRandom());
                     pk.AddMethod(publicKey);
 
                     byte[] bytes = compressedEncapsulatedFile.ToArray();
@@ -457,7 +457,7 @@ namespace CalvoRia
             FileInfo outputFile = new FileInfo(outputFileName);
             SignAndEncryptFile(inputFileName, inputFileName, 
                                sourceFile.OpenRead(), password, 
-                        	   publicKeyFile.OpenRead(), outputFile.OpenWrite(), 
+                        	   publicKeyFile.OpenRead(), outputFile.Create(), 
                         	   armor, withIntegrityCheck);
         }
 
@@ -537,13 +537,13 @@ namespace CalvoRia
             }
             finally
             {
-                lOut.Close();
-                literalGenerator.Close();
-                signatureGenerator.Generate().Encode(compressedOut);
-                compressedOut.Close();
-                compressedDataGenerator.Close();
-                encryptedOut.Close();                
-                encryptedDataGenerator.Close();
+                if (lOut != null) lOut.Close();
+                if (literalGenerator != null) literalGenerator.Close();
+                if (signatureGenerator != null) signatureGenerator.Generate().Encode(compressedOut);
+                if (compressedOut != null) compressedOut.Close();
+                if (compressedDataGenerator != null) compressedDataGenerator.Close();
+                if (encryptedOut != null) encryptedOut.Close();                
+                if (encryptedDataGenerator != null) encryptedDataGenerator.Close();
                 outputStream.Close();
 
                 if (armor) outputStreamToClose.Close();
@@ -758,6 +758,8 @@ namespace CalvoRia
 
             if (message2 is PgpLiteralData)
             {
+                if (publickKeyStream != null)
+                    throw new SignatureException("Message not Signed with this Public Key!");
                 return ParseLiteralData((PgpLiteralData)message2, outputFileName);
             }
             else if (message2 is PgpOnePassSignatureList)
@@ -824,10 +826,15 @@ namespace CalvoRia
 
         private string ParseSignedDataVersion3(PgpSignatureList signatureList, PgpObjectFactory factory, Stream publickKeyStream, string outputFileName)
         {
-            PgpPublicKey key = ReadPublicVerificationKey(publickKeyStream);
+            PgpSignature signature = null;
 
-            PgpSignature signature = signatureList[0];
-            signature.InitVerify(key);
+            if (publickKeyStream != null)
+            {
+                PgpPublicKey key = ReadPublicVerificationKey(publickKeyStream);
+
+                signature = signatureList[0];
+                signature.InitVerify(key);
+            }
 
             object message = factory.NextPgpObject();
             string fileName = "";
@@ -840,6 +847,9 @@ namespace CalvoRia
                 throw new PgpException("unknown message encountered: " + message.GetType());
             }
 
+            if ((signature != null) && (signature.Verify() == false))
+                throw new SignatureException("Message not Signed with this Public Key!");
+
             return fileName;
         }
 
@@ -848,9 +858,11 @@ namespace CalvoRia
             PgpPrivateKey privateKey = null;
                         
             PgpPublicKeyEncryptedData pbe = null;
+            long keyStart = privateKeyStream.Position;
             foreach (PgpPublicKeyEncryptedData pked in enc.GetEncryptedDataObjects())
             {
                 pbe = pked;
+                privateKeyStream.Position = keyStart;
                 privateKey = FindSecretKey(privateKeyStream, pked.KeyId, passwd.ToCharArray());
                 if (privateKey != null)
                 {
@@ -868,24 +880,33 @@ namespace CalvoRia
             PgpObjectFactory pgpFact = new PgpObjectFactory(clear);
 
             object message = pgpFact.NextPgpObject();
-            
+            string fileName;
 
             if (message is PgpCompressedData)
             {
-                return ParseCompressedData((PgpCompressedData)message, publicKeyStrean, outputFileName);
+                fileName = ParseCompressedData((PgpCompressedData)message, publicKeyStrean, outputFileName);
             }
             else if (message is PgpOnePassSignatureList)
             {
-                return ParseSignedData((PgpOnePassSignatureList)message, pgpFact, publicKeyStrean, outputFileName);
+                fileName = ParseSignedData((PgpOnePassSignatureList)message, pgpFact, publicKeyStrean, outputFileName);
             }
             else if (message is PgpLiteralData)
             {
-                return ParseLiteralData((PgpLiteralData)message, outputFileName);
+                if (publicKeyStrean != null)
+                    throw new SignatureException("Message not Signed with this Public Key!");
+                fileName = ParseLiteralData((PgpLiteralData)message, outputFileName);
             }            
             else
             {
                 throw new PgpException("unknown message encountered: " + message.GetType());
             }
+
+            if (pbe.IsIntegrityProtected() && !pbe.Verify())
+            {
+                throw new PgpException("message failed integrity check");
+            }
+
+            return fileName;
         }
 
         private static PgpPrivateKey FindSecretKey(Stream keyIn, long keyID, char[] pass)

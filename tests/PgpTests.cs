@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Text;
+using Org.BouncyCastle.Bcpg;
 using Org.BouncyCastle.Bcpg.OpenPgp;
 using Org.BouncyCastle.Security;
 using Xunit;
@@ -61,6 +63,37 @@ namespace CalvoRia.Tests
             }
         }
 
+        // Writes "hello" encrypted to the given keys in order, with bob's signature before the data when asked.
+        private static void WriteMessage(string file, bool signedByBob, params string[] recipients)
+        {
+            PgpEncryptedDataGenerator encGen = new PgpEncryptedDataGenerator(SymmetricKeyAlgorithmTag.Cast5, true, new SecureRandom());
+            foreach (string recipient in recipients)
+            {
+                using (Stream s = File.OpenRead(recipient))
+                {
+                    encGen.AddMethod(new PgpPublicKeyRing(PgpUtilities.GetDecoderStream(s)).GetPublicKey());
+                }
+            }
+            byte[] data = Encoding.ASCII.GetBytes("hello");
+            using (Stream output = File.Create(file))
+            using (Stream encrypted = encGen.Open(output, new byte[4096]))
+            using (Stream compressed = new PgpCompressedDataGenerator(CompressionAlgorithmTag.Zip).Open(encrypted))
+            {
+                if (signedByBob)
+                {
+                    PgpSecretKey bob = new PgpSecretKeyRing(File.ReadAllBytes("bob.sec")).GetSecretKey();
+                    PgpSignatureGenerator sigGen = new PgpSignatureGenerator(bob.PublicKey.Algorithm, HashAlgorithmTag.Sha1);
+                    sigGen.InitSign(PgpSignature.BinaryDocument, bob.ExtractPrivateKey("bobpw".ToCharArray()));
+                    sigGen.Update(data);
+                    sigGen.Generate().Encode(compressed);
+                }
+                using (Stream literal = new PgpLiteralDataGenerator().Open(compressed, PgpLiteralData.Binary, "hello.txt", data.Length, DateTime.Now))
+                {
+                    literal.Write(data, 0, data.Length);
+                }
+            }
+        }
+
         [Fact]
         public void StoreIsSavedWithBackupOfThePreviousStateAndRefusesAWrongPassword()
         {
@@ -82,11 +115,14 @@ namespace CalvoRia.Tests
             store.ExportPublicKey("byid.pub", aliceId, false);
             Assert.Equal(aliceId, MasterKeyId("byid.pub"));
 
+            store.ExportPublicKey("byid.asc", aliceId, true);
             store.ExportPrivateKey("alice.asc", "alice", true);
             store.ExportPrivateKey("byid.sec", aliceId, false);
+            // Opened without sharing, which fails while an export still holds the file.
+            new FileStream("byid.asc", FileMode.Open, FileAccess.Read, FileShare.None).Close();
             foreach (string file in new[] { "alice.asc", "byid.sec" })
             {
-                using (Stream s = PgpUtilities.GetDecoderStream(File.OpenRead(file)))
+                using (Stream s = PgpUtilities.GetDecoderStream(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None)))
                 {
                     PgpSecretKey key = new PgpSecretKeyRing(s).GetSecretKey();
                     Assert.Equal(aliceId, key.KeyId);
@@ -122,6 +158,10 @@ namespace CalvoRia.Tests
             pgp.EncryptFile(data, File.OpenRead("bob.pub"), "plain.pgp", false, false);
             pgp.DecryptFile("plain.pgp", File.OpenRead("bob.sec"), "bobpw", "out.txt");
             Assert.Equal("attack at dawn", File.ReadAllText("out.txt"));
+
+            WriteMessage("two-keys.pgp", false, "bob.pub", "alice.pub");
+            pgp.DecryptFile("two-keys.pgp", "alice.sec", "alicepw", "two-keys.txt");
+            Assert.Equal("hello", File.ReadAllText("two-keys.txt"));
         }
 
         [Fact]
@@ -131,6 +171,12 @@ namespace CalvoRia.Tests
             Assert.Equal("secret key for message not found.",
                 Assert.Throws<ArgumentException>(() => pgp.DecryptFile("for-bob.pgp", "alice.sec", "alicepw", "x")).Message);
             Assert.ThrowsAny<PgpException>(() => pgp.DecryptFile("for-bob.pgp", "bob.sec", "wrong", "x"));
+
+            byte[] damaged = File.ReadAllBytes("for-bob.pgp");
+            damaged[damaged.Length - 1] ^= 1;
+            File.WriteAllBytes("damaged.pgp", damaged);
+            Assert.Equal("message failed integrity check",
+                Assert.Throws<PgpException>(() => pgp.DecryptFile("damaged.pgp", "bob.sec", "bobpw", "x")).Message);
         }
 
         [Fact]
@@ -140,6 +186,11 @@ namespace CalvoRia.Tests
             File.WriteAllText("string.asc", pgp.EncryptString(text, File.ReadAllText("alice.pub")));
             pgp.DecryptFile("string.asc", "alice.sec", "alicepw", "string.txt");
             Assert.Equal(text, File.ReadAllText("string.txt"));
+            using (Stream s = PgpUtilities.GetDecoderStream(File.OpenRead("string.asc")))
+            {
+                PgpEncryptedDataList list = (PgpEncryptedDataList)new PgpObjectFactory(s).NextPgpObject();
+                Assert.True(((PgpPublicKeyEncryptedData)list[0]).IsIntegrityProtected());
+            }
 
             File.WriteAllText("string2.asc", pgp.EncryptString(text, new FileInfo("alice.pub")));
             pgp.DecryptFile("string2.asc", "alice.sec", "alicepw", "string2.txt");
@@ -166,7 +217,11 @@ namespace CalvoRia.Tests
         [Fact]
         public void SignedAndEncryptedFileDecrypts()
         {
-            pgp.SignAndEncryptFile(WriteData("both.txt", "both at once"), "alice.sec", "alicepw", "bob.pub", "both.pgp", false, true);
+            string data = WriteData("both.txt", "both at once");
+            File.WriteAllBytes("both.pgp", new byte[100000]);
+            Assert.ThrowsAny<PgpException>(() => pgp.SignAndEncryptFile(data, "alice.sec", "wrong", "bob.pub", "both.pgp", false, true));
+            pgp.SignAndEncryptFile(data, "alice.sec", "alicepw", "bob.pub", "both.pgp", false, true);
+            Assert.True(new FileInfo("both.pgp").Length < 100000);
             Assert.Equal("both.txt", pgp.DecryptFile("both.pgp", "bob.sec", "bobpw", null));
             Assert.Equal("both at once", File.ReadAllText("both.txt"));
         }
@@ -180,6 +235,16 @@ namespace CalvoRia.Tests
 
             Assert.Equal("Message not Signed with this Public Key!",
                 Assert.Throws<SignatureException>(() => pgp.DecryptAndVerifyFile("checked.asc", "bob.sec", "bobpw", "bob.pub", "x")).Message);
+
+            pgp.EncryptFile(Path.Combine("in", "checked.txt"), "bob.pub", "unsigned.pgp", false, true);
+            Assert.Throws<SignatureException>(() => pgp.DecryptAndVerifyFile("unsigned.pgp", "bob.sec", "bobpw", "alice.pub", "x"));
+
+            // A signature packet placed before the data, not announced by a one-pass header.
+            WriteMessage("sig-first.pgp", true, "alice.pub");
+            Assert.True(pgp.DecryptAndVerifyFile("sig-first.pgp", "alice.sec", "alicepw", "bob.pub", "sig-first.txt"));
+            Assert.Equal("hello", File.ReadAllText("sig-first.txt"));
+            Assert.Throws<SignatureException>(() => pgp.DecryptAndVerifyFile("sig-first.pgp", "alice.sec", "alicepw", "alice.pub", "x"));
+            Assert.Equal("hello.txt", pgp.DecryptFile("sig-first.pgp", "alice.sec", "alicepw", null));
         }
     }
 }

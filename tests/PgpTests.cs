@@ -55,11 +55,11 @@ namespace CalvoRia.Tests
             return path;
         }
 
-        private static long MasterKeyId(string publicKeyFile)
+        private static PgpPublicKey MasterKey(string publicKeyFile)
         {
             using (Stream s = File.OpenRead(publicKeyFile))
             {
-                return new PgpPublicKeyRing(PgpUtilities.GetDecoderStream(s)).GetPublicKey().KeyId;
+                return new PgpPublicKeyRing(PgpUtilities.GetDecoderStream(s)).GetPublicKey();
             }
         }
 
@@ -69,10 +69,7 @@ namespace CalvoRia.Tests
             PgpEncryptedDataGenerator encGen = new PgpEncryptedDataGenerator(SymmetricKeyAlgorithmTag.Cast5, true, new SecureRandom());
             foreach (string recipient in recipients)
             {
-                using (Stream s = File.OpenRead(recipient))
-                {
-                    encGen.AddMethod(new PgpPublicKeyRing(PgpUtilities.GetDecoderStream(s)).GetPublicKey());
-                }
+                encGen.AddMethod(MasterKey(recipient));
             }
             byte[] data = Encoding.ASCII.GetBytes("hello");
             using (Stream output = File.Create(file))
@@ -111,9 +108,9 @@ namespace CalvoRia.Tests
         public void ExportsPublicAndPrivateKeysByUserIdOrKeyIdArmoredOrBinary()
         {
             KeyStore store = new KeyStore("keys.store", "storepw");
-            long aliceId = MasterKeyId("alice.pub");
+            long aliceId = MasterKey("alice.pub").KeyId;
             store.ExportPublicKey("byid.pub", aliceId, false);
-            Assert.Equal(aliceId, MasterKeyId("byid.pub"));
+            Assert.Equal(aliceId, MasterKey("byid.pub").KeyId);
 
             store.ExportPublicKey("byid.asc", aliceId, true);
             store.ExportPrivateKey("alice.asc", "alice", true);

@@ -76,19 +76,19 @@ namespace CalvoRia
                 }
 
                 Stream privateKeyStream = null;
-				Stream publicKeyStrean = null;
+				Stream publicKeyStream = null;
 
                 try
                 {   
 					privateKeyStream = new FileStream(privateKeyFileName, FileMode.Open,FileAccess.Read, FileShare.Read);
-					publicKeyStrean = new FileStream(publicKeyFile, FileMode.Open,FileAccess.Read, FileShare.Read);
+					publicKeyStream = new FileStream(publicKeyFile, FileMode.Open,FileAccess.Read, FileShare.Read);
 
-                    ParseEncryptedData(enc, privateKeyStream, privateKeyPassword, publicKeyStrean, outputFileName);
+                    ParseEncryptedData(enc, privateKeyStream, privateKeyPassword, publicKeyStream, outputFileName);
                 }
                 finally
                 {
                     if (privateKeyStream != null) privateKeyStream.Close();
-					if (publicKeyStrean != null) publicKeyStrean.Close();
+					if (publicKeyStream != null) publicKeyStream.Close();
                 }
 
                 return true;
@@ -748,7 +748,7 @@ namespace CalvoRia
             return name;
         }
 
-        private string ParseCompressedData(PgpCompressedData message, Stream publickKeyStream, string outputFileName)
+        private string ParseCompressedData(PgpCompressedData message, Stream publicKeyStream, string outputFileName)
         {
             PgpCompressedData compressedData = message;
 
@@ -758,17 +758,17 @@ namespace CalvoRia
 
             if (message2 is PgpLiteralData)
             {
-                if (publickKeyStream != null)
+                if (publicKeyStream != null)
                     throw new SignatureException("Message not Signed with this Public Key!");
                 return ParseLiteralData((PgpLiteralData)message2, outputFileName);
             }
             else if (message2 is PgpOnePassSignatureList)
             {                
-                return ParseSignedData((PgpOnePassSignatureList)message2, pgpFact, publickKeyStream, outputFileName);
+                return ParseSignedData((PgpOnePassSignatureList)message2, pgpFact, publicKeyStream, outputFileName);
             }            
             else if (message2 is PgpSignatureList)
             {
-                return ParseSignedDataVersion3( (PgpSignatureList)message2, pgpFact, publickKeyStream, outputFileName);
+                return ParseSignedDataVersion3( (PgpSignatureList)message2, pgpFact, publicKeyStream, outputFileName);
             }
             else
             {
@@ -776,17 +776,17 @@ namespace CalvoRia
             }            
         }
 
-        private string ParseSignedData(PgpOnePassSignatureList onePassList, PgpObjectFactory factory, Stream publickKeyStream, string outputFileName)
+        private string ParseSignedData(PgpOnePassSignatureList onePassList, PgpObjectFactory factory, Stream publicKeyStream, string outputFileName)
         {
             PgpOnePassSignature ops = null;
             PgpPublicKey key = null;
 
-            if (publickKeyStream != null)
+            if (publicKeyStream != null)
             {
                 for (int i = 0; i != onePassList.Count; i++)
                 {
                     ops = onePassList[i];
-                    key = ReadPublicVerificationKey(publickKeyStream);
+                    key = ReadPublicVerificationKey(publicKeyStream);
 
                     if (key != null)
                     {
@@ -814,7 +814,7 @@ namespace CalvoRia
             // (lazy parsing - if you call NextPgpObject it will not read the literal data from very beginning) 
             message = factory.NextPgpObject();
 
-            if ((message != null) && (publickKeyStream!=null)) 
+            if ((message != null) && (publicKeyStream!=null)) 
             {
                 PgpSignatureList p3 = (PgpSignatureList)message;
                 if (ops.Verify(p3[0]) == false)
@@ -824,13 +824,13 @@ namespace CalvoRia
             return fileName;
         }
 
-        private string ParseSignedDataVersion3(PgpSignatureList signatureList, PgpObjectFactory factory, Stream publickKeyStream, string outputFileName)
+        private string ParseSignedDataVersion3(PgpSignatureList signatureList, PgpObjectFactory factory, Stream publicKeyStream, string outputFileName)
         {
             PgpSignature signature = null;
 
-            if (publickKeyStream != null)
+            if (publicKeyStream != null)
             {
-                PgpPublicKey key = ReadPublicVerificationKey(publickKeyStream);
+                PgpPublicKey key = ReadPublicVerificationKey(publicKeyStream);
 
                 signature = signatureList[0];
                 signature.InitVerify(key);
@@ -853,7 +853,7 @@ namespace CalvoRia
             return fileName;
         }
 
-        private string ParseEncryptedData(PgpEncryptedDataList enc, Stream privateKeyStream, string passwd, Stream publicKeyStrean, string outputFileName)
+        private string ParseEncryptedData(PgpEncryptedDataList enc, Stream privateKeyStream, string passwd, Stream publicKeyStream, string outputFileName)
         {
             PgpPrivateKey privateKey = null;
                         
@@ -884,15 +884,15 @@ namespace CalvoRia
 
             if (message is PgpCompressedData)
             {
-                fileName = ParseCompressedData((PgpCompressedData)message, publicKeyStrean, outputFileName);
+                fileName = ParseCompressedData((PgpCompressedData)message, publicKeyStream, outputFileName);
             }
             else if (message is PgpOnePassSignatureList)
             {
-                fileName = ParseSignedData((PgpOnePassSignatureList)message, pgpFact, publicKeyStrean, outputFileName);
+                fileName = ParseSignedData((PgpOnePassSignatureList)message, pgpFact, publicKeyStream, outputFileName);
             }
             else if (message is PgpLiteralData)
             {
-                if (publicKeyStrean != null)
+                if (publicKeyStream != null)
                     throw new SignatureException("Message not Signed with this Public Key!");
                 fileName = ParseLiteralData((PgpLiteralData)message, outputFileName);
             }            

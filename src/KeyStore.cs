@@ -160,19 +160,19 @@ namespace CalvoRia
 			// match or a PgpException is thrown before any file is created.
 			PgpPublicKeyRing publicKeyRing = FindPublicKeyRing(userId);
 
-			System.IO.Stream outs_Renamed = new System.IO.FileStream(fileName,  System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite);
-			System.IO.Stream fileStream = outs_Renamed;
+			System.IO.Stream outputStream = new System.IO.FileStream(fileName,  System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite);
+			System.IO.Stream fileStream = outputStream;
 
 			if (asciiArmored)
 			{
 				// The armored stream wraps the file stream, and closing it leaves the file open, so
 				// the file is closed after it; the armor footer is written on close, after Encode.
-				outs_Renamed = new ArmoredOutputStream(outs_Renamed);
+				outputStream = new ArmoredOutputStream(outputStream);
 			}
 
-			publicKeyRing.Encode(outs_Renamed);
+			publicKeyRing.Encode(outputStream);
 
-			outs_Renamed.Close();
+			outputStream.Close();
 			fileStream.Close();
 		}
 
@@ -180,17 +180,17 @@ namespace CalvoRia
         {
             PgpPublicKeyRing publicKeyRing = FindPublicKeyRing(keyId);
 
-            System.IO.Stream outs_Renamed = new FileStream(fileName, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite);
-            System.IO.Stream fileStream = outs_Renamed;
+            System.IO.Stream outputStream = new FileStream(fileName, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite);
+            System.IO.Stream fileStream = outputStream;
 
             if (asciiArmored)
             {
-                outs_Renamed = new ArmoredOutputStream(outs_Renamed);
+                outputStream = new ArmoredOutputStream(outputStream);
             }
 
-            publicKeyRing.Encode(outs_Renamed);
+            publicKeyRing.Encode(outputStream);
 
-            outs_Renamed.Close();
+            outputStream.Close();
             fileStream.Close();
         }
 
@@ -201,17 +201,17 @@ namespace CalvoRia
 			// at generation, not the store password.
 			PgpSecretKeyRing secretKeyRing = FindSecretKeyRingFromCollection(userId);
 
-			System.IO.Stream outs_Renamed = new System.IO.FileStream(fileName, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite);
-			System.IO.Stream fileStream = outs_Renamed;
+			System.IO.Stream outputStream = new System.IO.FileStream(fileName, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite);
+			System.IO.Stream fileStream = outputStream;
 
 			if (asciiArmored)
 			{
-				outs_Renamed = new ArmoredOutputStream(outs_Renamed);
+				outputStream = new ArmoredOutputStream(outputStream);
 			}
 
-			secretKeyRing.Encode(outs_Renamed);
+			secretKeyRing.Encode(outputStream);
 
-			outs_Renamed.Close();
+			outputStream.Close();
 			fileStream.Close();
 		}
 
@@ -220,17 +220,17 @@ namespace CalvoRia
 
             PgpSecretKeyRing secretKeyRing = FindSecretKeyRingFromCollection(keyId);
 
-            System.IO.Stream outs_Renamed = new System.IO.FileStream(fileName, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite);
-            System.IO.Stream fileStream = outs_Renamed;
+            System.IO.Stream outputStream = new System.IO.FileStream(fileName, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite);
+            System.IO.Stream fileStream = outputStream;
 
             if (asciiArmored)
             {
-                outs_Renamed = new ArmoredOutputStream(outs_Renamed);
+                outputStream = new ArmoredOutputStream(outputStream);
             }
 
-            secretKeyRing.Encode(outs_Renamed);
+            secretKeyRing.Encode(outputStream);
 
-            outs_Renamed.Close();
+            outputStream.Close();
             fileStream.Close();
         }
 
@@ -258,15 +258,15 @@ namespace CalvoRia
 		{
 			// The public lookup also builds public rings from secret rings, so a user ID held only
 			// as a secret key is already found here.
-			System.Collections.ICollection name1 = GetPublicKeyRingFromCollection(userId);
-			if (name1.Count > 0)
+			System.Collections.ICollection publicKeyRings = GetPublicKeyRingFromCollection(userId);
+			if (publicKeyRings.Count > 0)
 			{
 				return true;
 			}
 
-			System.Collections.ICollection name2 = GetSecretKeyRing(userId);
+			System.Collections.ICollection secretKeyRings = GetSecretKeyRing(userId);
 
-			return name2.Count > 0;
+			return secretKeyRings.Count > 0;
 		}
 
 		/// <summary> rewrite the keystore file with our current data.
@@ -442,7 +442,7 @@ namespace CalvoRia
 
                     if (!(keyIdsAdded.Contains(pgpSec.GetSecretKey().KeyId)))
                     {
-                        MemoryStream boas = new MemoryStream();
+                        MemoryStream encodedRing = new MemoryStream();
 
                         IEnumerator it = pgpSec.GetSecretKeys().GetEnumerator();
 
@@ -453,9 +453,9 @@ namespace CalvoRia
                             // The public parts of every key in the secret ring, master first and
                             // then subkeys, are joined in ring order to form a public ring the
                             // parser accepts.
-                            boas.Write(secretKey.PublicKey.GetEncoded(), 0, secretKey.PublicKey.GetEncoded().Length);
+                            encodedRing.Write(secretKey.PublicKey.GetEncoded(), 0, secretKey.PublicKey.GetEncoded().Length);
                         }
-                        publicKeyRings.Add(new PgpPublicKeyRing(boas.ToArray()));
+                        publicKeyRings.Add(new PgpPublicKeyRing(encodedRing.ToArray()));
                     }
                 }
 
@@ -493,7 +493,7 @@ namespace CalvoRia
 
                 if (secCollection.GetSecretKey(keyID) != null)
                 {
-                    MemoryStream boas = new MemoryStream();
+                    MemoryStream encodedRing = new MemoryStream();
 
                     IEnumerator it = secCollection.GetSecretKeyRing(keyID).GetSecretKeys().GetEnumerator();
 
@@ -501,12 +501,12 @@ namespace CalvoRia
                     {
                         PgpSecretKey secretKey = (PgpSecretKey)it.Current;
 
-                        boas.Write(secretKey.PublicKey.GetEncoded(), 0, secretKey.PublicKey.GetEncoded().Length);
+                        encodedRing.Write(secretKey.PublicKey.GetEncoded(), 0, secretKey.PublicKey.GetEncoded().Length);
                     }
 
                     // A ring rebuilt from secret keys carries only the key packets taken from each
                     // secret key.
-                    return new PgpPublicKeyRing(boas.ToArray());
+                    return new PgpPublicKeyRing(encodedRing.ToArray());
                 }
                 // Null means neither bundle holds the key ID; FindPublicKeyRing turns this into a
                 // PgpException.

@@ -333,7 +333,7 @@ namespace CalvoRia
                 PgpPublicKey publicKey = ReadPublicKey(publicKeyFileStream);
                 MemoryStream outputMemoryStream = new MemoryStream();
 
-                ArmoredOutputStream outputAsciis = new ArmoredOutputStream(outputMemoryStream);
+                ArmoredOutputStream armoredOutput = new ArmoredOutputStream(outputMemoryStream);
                 
 
                 try
@@ -349,12 +349,12 @@ namespace CalvoRia
 
                     byte[] bytes = compressedEncapsulatedFile.ToArray();
 
-                    Stream encryptedOut = pk.Open(outputAsciis, bytes.Length);
+                    Stream encryptedOut = pk.Open(armoredOutput, bytes.Length);
                     //Write the compressed encapsulated file                    
                     encryptedOut.Write(bytes, 0, bytes.Length);                    
                     encryptedOut.Close();
 
-                    outputAsciis.Close();
+                    armoredOutput.Close();
 
                     return (Encoding.Default.GetString(outputMemoryStream.ToArray()));
                 }
@@ -365,7 +365,7 @@ namespace CalvoRia
                 finally
                 {
                     dataFileStream.Close();
-                    outputAsciis.Close();
+                    armoredOutput.Close();
                     outputMemoryStream.Close();
                     publicKeyFileStream.Close();
                 }
@@ -392,7 +392,7 @@ namespace CalvoRia
                 PgpPublicKey publicKey = ReadPublicKey(publicKeyFileStream);
                 MemoryStream outputMemoryStream = new MemoryStream();
 
-                ArmoredOutputStream outputAsciis = new ArmoredOutputStream(outputMemoryStream);
+                ArmoredOutputStream armoredOutput = new ArmoredOutputStream(outputMemoryStream);
 
 
                 try
@@ -408,12 +408,12 @@ namespace CalvoRia
 
                     byte[] bytes = compressedEncapsulatedFile.ToArray();
 
-                    Stream encryptedOut = pk.Open(outputAsciis, bytes.Length);
+                    Stream encryptedOut = pk.Open(armoredOutput, bytes.Length);
                     //Write the compressed encapsulated file                    
                     encryptedOut.Write(bytes, 0, bytes.Length);                    
                     encryptedOut.Close();
 
-                    outputAsciis.Close();
+                    armoredOutput.Close();
 
                     return (Encoding.Default.GetString(outputMemoryStream.ToArray()));
                 }
@@ -424,7 +424,7 @@ namespace CalvoRia
                 finally
                 {
                     closeStream(dataFileStream);
-                    closeStream(outputAsciis);
+                    closeStream(armoredOutput);
                     closeStream(outputMemoryStream);
                     closeStream(publicKeyFileStream);
                 }
@@ -625,9 +625,8 @@ namespace CalvoRia
         {
             dataFileStream = PgpUtilities.GetDecoderStream(dataFileStream);
             PgpObjectFactory pgpFact = new PgpObjectFactory(dataFileStream);
-            object obj = pgpFact.NextPgpObject();
-            PgpCompressedData c1 = (PgpCompressedData)obj;
-            pgpFact = new PgpObjectFactory(c1.GetDataStream());
+            PgpCompressedData compressedData = (PgpCompressedData)pgpFact.NextPgpObject();
+            pgpFact = new PgpObjectFactory(compressedData.GetDataStream());
             PgpOnePassSignatureList onePassSignatureList = (PgpOnePassSignatureList)pgpFact.NextPgpObject();
             PgpOnePassSignature onePassSignature = onePassSignatureList[0];
             PgpLiteralData literalData = (PgpLiteralData)pgpFact.NextPgpObject();
@@ -644,8 +643,8 @@ namespace CalvoRia
                 outFs.WriteByte((byte)ch);
             }
             outFs.Close();
-            PgpSignatureList p3 = (PgpSignatureList)pgpFact.NextPgpObject();
-            if (onePassSignature.Verify(p3[0])) 
+            PgpSignatureList signatureList = (PgpSignatureList)pgpFact.NextPgpObject();
+            if (onePassSignature.Verify(signatureList[0])) 
                 return true;
             return false;
         }
@@ -748,31 +747,29 @@ namespace CalvoRia
             return name;
         }
 
-        private string ParseCompressedData(PgpCompressedData message, Stream publicKeyStream, string outputFileName)
+        private string ParseCompressedData(PgpCompressedData compressedData, Stream publicKeyStream, string outputFileName)
         {
-            PgpCompressedData compressedData = message;
-
             PgpObjectFactory pgpFact = new PgpObjectFactory(compressedData.GetDataStream());
 
-            object message2 = pgpFact.NextPgpObject();
+            object message = pgpFact.NextPgpObject();
 
-            if (message2 is PgpLiteralData)
+            if (message is PgpLiteralData)
             {
                 if (publicKeyStream != null)
                     throw new SignatureException("Message not Signed with this Public Key!");
-                return ParseLiteralData((PgpLiteralData)message2, outputFileName);
+                return ParseLiteralData((PgpLiteralData)message, outputFileName);
             }
-            else if (message2 is PgpOnePassSignatureList)
+            else if (message is PgpOnePassSignatureList)
             {                
-                return ParseSignedData((PgpOnePassSignatureList)message2, pgpFact, publicKeyStream, outputFileName);
+                return ParseSignedData((PgpOnePassSignatureList)message, pgpFact, publicKeyStream, outputFileName);
             }            
-            else if (message2 is PgpSignatureList)
+            else if (message is PgpSignatureList)
             {
-                return ParseSignedDataVersion3( (PgpSignatureList)message2, pgpFact, publicKeyStream, outputFileName);
+                return ParseSignedDataVersion3( (PgpSignatureList)message, pgpFact, publicKeyStream, outputFileName);
             }
             else
             {
-                throw new PgpException("unknown message encountered: " + message2.GetType());
+                throw new PgpException("unknown message encountered: " + message.GetType());
             }            
         }
 
@@ -816,8 +813,8 @@ namespace CalvoRia
 
             if ((message != null) && (publicKeyStream!=null)) 
             {
-                PgpSignatureList p3 = (PgpSignatureList)message;
-                if (ops.Verify(p3[0]) == false)
+                PgpSignatureList signatureList = (PgpSignatureList)message;
+                if (ops.Verify(signatureList[0]) == false)
                     throw new SignatureException("Message not Signed with this Public Key!");
             }
               

@@ -216,12 +216,12 @@ namespace CalvoRia
             {   
                 PgpPublicKey publicKey = ReadPublicKey(publicKeyStream);
 
-                Stream outputAscii = null;
+                Stream fileOutput = null;
                 Stream output = new FileStream(outputFileName, FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
                 if (asciiArmor)
                 {
-                    outputAscii = output;
-                    output = new ArmoredOutputStream(outputAscii);
+                    fileOutput = output;
+                    output = new ArmoredOutputStream(fileOutput);
                 }
 
                 try
@@ -246,7 +246,7 @@ namespace CalvoRia
                 finally
                 {
                     if (output != null) output.Close();
-                    if (asciiArmor) outputAscii.Close();
+                    if (asciiArmor) fileOutput.Close();
                     publicKeyStream.Close();
                 }
             }
@@ -452,11 +452,11 @@ namespace CalvoRia
         public void SignAndEncryptFile(string inputFileName,string privateKeyFileName,string password,
             string publicKeyFileName,string outputFileName,bool armor,bool withIntegrityCheck)
         {
-            FileInfo sourceFile = new FileInfo(privateKeyFileName);
+            FileInfo privateKeyFile = new FileInfo(privateKeyFileName);
             FileInfo publicKeyFile = new FileInfo(publicKeyFileName);
             FileInfo outputFile = new FileInfo(outputFileName);
             SignAndEncryptFile(inputFileName, inputFileName, 
-                               sourceFile.OpenRead(), password, 
+                               privateKeyFile.OpenRead(), password, 
                         	   publicKeyFile.OpenRead(), outputFile.Create(), 
                         	   armor, withIntegrityCheck);
         }
@@ -718,7 +718,7 @@ namespace CalvoRia
             return name;
         }
 
-        private string ParseLiteralDataVersion3(PgpLiteralData ld, PgpSignature ops, string outputFileName)
+        private string ParseLiteralDataVersion3(PgpLiteralData ld, PgpSignature signature, string outputFileName)
         {
             string name = Path.GetFileName(ld.FileName);
 
@@ -736,9 +736,9 @@ namespace CalvoRia
             int len;            
             while ((len = unc.Read(buffer, 0, buffer.Length)) > 0)
             {
-                if (ops != null)
+                if (signature != null)
                 {
-                    ops.Update(buffer, 0, len);
+                    signature.Update(buffer, 0, len);
                 }
                 fOut.Write(buffer, 0, len);
             }
@@ -854,11 +854,11 @@ namespace CalvoRia
         {
             PgpPrivateKey privateKey = null;
                         
-            PgpPublicKeyEncryptedData pbe = null;
+            PgpPublicKeyEncryptedData publicKeyEncryptedData = null;
             long keyStart = privateKeyStream.Position;
             foreach (PgpPublicKeyEncryptedData pked in enc.GetEncryptedDataObjects())
             {
-                pbe = pked;
+                publicKeyEncryptedData = pked;
                 privateKeyStream.Position = keyStart;
                 privateKey = FindSecretKey(privateKeyStream, pked.KeyId, passwd.ToCharArray());
                 if (privateKey != null)
@@ -872,7 +872,7 @@ namespace CalvoRia
                 throw new ArgumentException("secret key for message not found.");
             }
 
-            Stream clear = pbe.GetDataStream(privateKey);
+            Stream clear = publicKeyEncryptedData.GetDataStream(privateKey);
 
             PgpObjectFactory pgpFact = new PgpObjectFactory(clear);
 
@@ -898,7 +898,7 @@ namespace CalvoRia
                 throw new PgpException("unknown message encountered: " + message.GetType());
             }
 
-            if (pbe.IsIntegrityProtected() && !pbe.Verify())
+            if (publicKeyEncryptedData.IsIntegrityProtected() && !publicKeyEncryptedData.Verify())
             {
                 throw new PgpException("message failed integrity check");
             }
@@ -1016,9 +1016,9 @@ namespace CalvoRia
             IList keyRingList = new ArrayList();
             foreach(object key in allKeys)
             {
-                PgpSecretKeyRing  pgpPub = key as PgpSecretKeyRing;
-                    if (pgpPub != null)
-                    keyRingList.Add(pgpPub);
+                PgpSecretKeyRing  pgpSec = key as PgpSecretKeyRing;
+                    if (pgpSec != null)
+                    keyRingList.Add(pgpSec);
             }
             return new PgpSecretKeyRingBundle(keyRingList);
             

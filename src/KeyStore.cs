@@ -66,13 +66,11 @@ namespace CalvoRia
 					// entry is password-based; any other layout throws InvalidCastException.
 					PgpEncryptedDataList encData = (PgpEncryptedDataList)fact.NextPgpObject();
 					PgpPbeEncryptedData pbe = (PgpPbeEncryptedData)encData[0];
-					Stream clear = null;
-
 					//
 					// note: we don't try alternative passwords if the password
 					// is getting overridden by another pgp Exception.
 					//
-					clear = pbe.GetDataStream(keystorePassword.ToCharArray());
+					Stream clear = pbe.GetDataStream(keystorePassword.ToCharArray());
 
 					PgpObjectFactory pgpFact = new PgpObjectFactory(clear);
 					PgpLiteralData ld = (PgpLiteralData)pgpFact.NextPgpObject();
@@ -605,8 +603,7 @@ namespace CalvoRia
 			PgpSignatureSubpacketGenerator hashedGenerator = new PgpSignatureSubpacketGenerator();
 			hashedGenerator.SetKeyFlags(false, PgpKeyFlags.CanSign);
 
-			PgpSignatureGenerator fGen = null;
-			fGen = new PgpSignatureGenerator(sigKeyPair.PublicKey.Algorithm, HashAlgorithmTag.Sha1);
+			PgpSignatureGenerator fGen = new PgpSignatureGenerator(sigKeyPair.PublicKey.Algorithm, HashAlgorithmTag.Sha1);
 			// The primary-key-binding signature set up here is not added to the ring; only the
 			// key-flag subpackets are passed to AddSubKey.
 			fGen.InitSign(PgpSignature.PrimaryKeyBinding, sigKeyPair.PrivateKey);
@@ -695,7 +692,7 @@ namespace CalvoRia
 		/// </param>
 		private void  Copy(System.IO.FileInfo from, System.IO.FileInfo to)
 		{
-			FileStream inStream = (FileStream)from.OpenRead();
+			FileStream inStream = from.OpenRead();
 			// FileMode.Create truncates an existing backup; if the copy fails midway the backup is
 			// left partial while the store itself is untouched.
 			FileStream outStream = new System.IO.FileStream(to.FullName, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite);

@@ -271,9 +271,9 @@ namespace CalvoRia
                     while (len > 0)
                     {   
                         int bytesRead;
-                        if (len > 65536)
+                        if (len > decodedBuffer.Length)
                         {   
-                            bytesRead = 65536;
+                            bytesRead = decodedBuffer.Length;
                         }
                         else
                         {   
